@@ -120,7 +120,7 @@ internal class PortableEntry {
     }
     static void Report(bool ok, string code) { Console.WriteLine(J.Serialize(new { ok, code, phase, version = Version, restoreRequired = false })); }
     [STAThread] static int Main(string[] args) {
-        bool check = args.Length == 1 && args[0] == "--check-only"; string attempt = null;
+        bool check = Array.IndexOf(args, "--check-only") >= 0; string attempt = null;
         try {
             home = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar); Safe(home);
             Need(!home.StartsWith(@"\\"), "local_folder_required");
