@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Security.Cryptography;
 using System.Web.Script.Serialization;
 
 /// <summary>Starts a built program with mono, as a user here does, and keeps what it printed.</summary>
@@ -44,5 +45,9 @@ static class Folder {
         string path = Path.Combine(Path.GetTempPath(), "suite-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(path);
         return path;
+    }
+
+    public static string Sha256(string file) {
+        using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(file))).Replace("-", "").ToLowerInvariant();
     }
 }

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Security.Cryptography;
 using System.Text;
 using Xunit;
 
@@ -33,9 +32,7 @@ public class RefusalTests {
         string folder = Folder.Make(), old = Path.Combine(folder, "old.config"), data = Path.Combine(folder, "data"), created = Path.Combine(folder, "new.config");
         File.WriteAllBytes(old, new byte[] { 8, 1, 18, 3, 49, 50, 51 });
         Directory.CreateDirectory(data); File.WriteAllText(Path.Combine(data, "PG_VERSION"), "9.5\n");
-        string hash;
-        using (SHA256 sha = SHA256.Create()) hash = System.BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(old))).Replace("-", "").ToLowerInvariant();
-        Run run = Run.Program(Run.Exe("006_part", "LegacyComponentConfig"), null, folder, old, hash, data, created);
+        Run run = Run.Program(Run.Exe("006_part", "LegacyComponentConfig"), null, folder, old, Folder.Sha256(old), data, created);
         Assert.Equal(1, run.Exit);
         Assert.Equal("{\"prepared\":false,\"reason\":\"legacy_database_config_unsupported\"}", run.Out.Trim());
         Assert.False(File.Exists(created));

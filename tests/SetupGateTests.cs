@@ -26,8 +26,7 @@ public class SetupGateTests {
         string control = Path.Combine(folder, "recovery-control"), operation = Path.Combine(control, "operations", id);
         Directory.CreateDirectory(operation);
         File.WriteAllText(Path.Combine(operation, "plan.json"), "{\"steps\":[]}");
-        string plan;
-        using (SHA256 sha = SHA256.Create()) plan = BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(Path.Combine(operation, "plan.json")))).Replace("-", "").ToLowerInvariant();
+        string plan = Folder.Sha256(Path.Combine(operation, "plan.json"));
         File.WriteAllText(Path.Combine(control, "pending.json"), "{\"id\":\"" + id + "\"," + pointerSpacing + "\"planSha256\":\"" + plan + "\",\"version\":1}");
         string text = "{\"version\":1,\"purpose\":\"" + Purpose + "\",\"id\":\"" + id + "\",\"planSha256\":\"" + plan + "\",\"phase\":\"" + phase + "\"}";
         File.WriteAllBytes(Path.Combine(operation, "state.enc"), state ?? ProtectedData.Protect(Encoding.UTF8.GetBytes(text), null, DataProtectionScope.CurrentUser));

@@ -35,15 +35,12 @@
     });
   }
 
-  function position() {
-    var room = document.documentElement.scrollHeight - window.innerHeight;
-    return room > 0 ? Math.min(1, window.scrollY / room) : 0;
-  }
+  // How far the page can scroll, in pixels.
+  function room() { return Math.max(0, document.documentElement.scrollHeight - window.innerHeight); }
 
-  function restore(value) {
-    var room = document.documentElement.scrollHeight - window.innerHeight;
-    window.scrollTo(0, Math.max(0, Math.min(1, Number(value) || 0)) * Math.max(0, room));
-  }
+  function position() { return room() > 0 ? Math.min(1, window.scrollY / room()) : 0; }
+
+  function restore(value) { window.scrollTo(0, Math.max(0, Math.min(1, Number(value) || 0)) * room()); }
 
   function stop() {
     // Reloading a player frame ends what it plays.
