@@ -128,7 +128,7 @@ internal class HudPacketExternal {
       if (dpzx && Integer(f["TableSize"], 2, 10) != 9) throw new Exception("dpzx_table_size");
       // In each TableName pattern, the digits cannot start with zero and are limited to 19
       // characters.
-      if ((!omaha && !dpzx && (string)f["Room"] != "WePoker") || (string)f["Currency"] != "Yuan" || !Regex.IsMatch((string)f["TableName"], dpzx ? "^ONEP_PK_[1-9][0-9]{0,18}$" : omaha ? "^PMS_AA_[1-9][0-9]{0,18}$" : "^WPK_[1-9][0-9]{0,18}$")) throw new Exception("opening_rejected");
+      if ((!omaha && !dpzx && (string)f["Room"] != "WePoker") || (string)f["Currency"] != "Yuan" || !Regex.IsMatch((string)f["TableName"], dpzx ? "^ONEP_PK_[1-9][0-9]{0,18}\\z" : omaha ? "^PMS_AA_[1-9][0-9]{0,18}\\z" : "^WPK_[1-9][0-9]{0,18}\\z")) throw new Exception("opening_rejected");
       // SB must be above zero, BB must be at least SB, and Straddle must be zero.
       Integer(f["TableHwnd"], 1, int.MaxValue); long tableSize = Integer(f["TableSize"], 2, 10); Money(f["Ante"]); if (Money(f["SBAmount"]) <= 0 || Money(f["BBAmount"]) < Money(f["SBAmount"]) || Money(f["Straddle"]) != 0) throw new Exception("blinds_rejected");
       ArrayList seats = (ArrayList)f["Seats"]; HashSet<long> numbers = new HashSet<long>(); HashSet<string> ids = new HashSet<string>(); int sb = 0, bb = 0, dealer = 0;
@@ -139,7 +139,7 @@ internal class HudPacketExternal {
         Keys(s, "SeatNmb Nickname PlayerID Stacksize IsDealer PocketCards PostedSmallBlind PostedBigBlind IsHero IsSittingOut"); if (!numbers.Add(Integer(s["SeatNmb"], 0, tableSize - 1))) throw new Exception("duplicate_seat");
         // Nickname must equal PlayerID, ids must be unique within the hand, and PocketCards must
         // be empty.
-        string id = (string)s["PlayerID"]; if (!Regex.IsMatch(id, dpzx ? "^DPZX_[1-9][0-9]{0,18}$" : omaha ? "^AA_[1-9][0-9]{0,18}$" : "^P[1-9][0-9]{0,18}$") || (string)s["Nickname"] != id || !ids.Add(id) || (string)s["PocketCards"] != "") throw new Exception("seat_identity_rejected"); Money(s["Stacksize"]);
+        string id = (string)s["PlayerID"]; if (!Regex.IsMatch(id, dpzx ? "^DPZX_[1-9][0-9]{0,18}\\z" : omaha ? "^AA_[1-9][0-9]{0,18}\\z" : "^P[1-9][0-9]{0,18}\\z") || (string)s["Nickname"] != id || !ids.Add(id) || (string)s["PocketCards"] != "") throw new Exception("seat_identity_rejected"); Money(s["Stacksize"]);
         foreach (string key in new[] { "IsDealer", "PostedSmallBlind", "PostedBigBlind", "IsHero", "IsSittingOut" }) Flag(s[key]);
         if ((bool)s["PostedSmallBlind"]) sb++; if ((bool)s["PostedBigBlind"]) bb++; if ((bool)s["IsDealer"]) dealer++; if ((bool)s["PostedSmallBlind"] && (bool)s["PostedBigBlind"]) throw new Exception("same_blind_seat");
       }

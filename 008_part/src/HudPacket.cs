@@ -106,7 +106,7 @@ class HudPacket
         // OnePS tables must be 9-handed. Integer still rejects a size outside 2..10 before the 9
         // comparison.
         if (ponep && Integer(f["TableSize"], 2, 10) != 9) throw new Exception("dpzx_table_size");
-        if ((!pmap && !ponep && (string)f["Room"] != "WePoker") || (string)f["Currency"] != "Yuan" || !Regex.IsMatch((string)f["TableName"], ponep ? "^ONEP_PK_[1-9][0-9]{0,18}$" : pmap ? "^PMS_AA_[1-9][0-9]{0,18}$" : "^WPK_[1-9][0-9]{0,18}$")) throw new Exception("opening_rejected");
+        if ((!pmap && !ponep && (string)f["Room"] != "WePoker") || (string)f["Currency"] != "Yuan" || !Regex.IsMatch((string)f["TableName"], ponep ? "^ONEP_PK_[1-9][0-9]{0,18}\\z" : pmap ? "^PMS_AA_[1-9][0-9]{0,18}\\z" : "^WPK_[1-9][0-9]{0,18}\\z")) throw new Exception("opening_rejected");
         Integer(f["TableHwnd"], 1, int.MaxValue);
         var size = Integer(f["TableSize"], 2, 10);
         Money(f["Ante"]);
@@ -125,7 +125,7 @@ class HudPacket
             var id = (string)s["PlayerID"];
             // The nickname must equal the player ID, IDs must be unique at the table, and pocket
             // cards must be empty.
-            if (!Regex.IsMatch(id, ponep ? "^DPZX_[1-9][0-9]{0,18}$" : pmap ? "^AA_[1-9][0-9]{0,18}$" : "^P[1-9][0-9]{0,18}$") || (string)s["Nickname"] != id || !players.Add(id) || (string)s["PocketCards"] != "") throw new Exception("seat_identity_rejected");
+            if (!Regex.IsMatch(id, ponep ? "^DPZX_[1-9][0-9]{0,18}\\z" : pmap ? "^AA_[1-9][0-9]{0,18}\\z" : "^P[1-9][0-9]{0,18}\\z") || (string)s["Nickname"] != id || !players.Add(id) || (string)s["PocketCards"] != "") throw new Exception("seat_identity_rejected");
             Money(s["Stacksize"]);
             foreach (var name in new[] { "IsDealer", "PostedSmallBlind", "PostedBigBlind", "IsHero", "IsSittingOut" }) Flag(s[name]);
             if ((bool)s["PostedSmallBlind"]) sb++;
