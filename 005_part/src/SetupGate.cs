@@ -170,7 +170,7 @@ sealed class RecoveryControl : IDisposable {
     // Any DPAPI failure, such as a different Windows account, becomes this exact message, which
     // Main passes through unchanged instead of mapping it to recovery_state_unreadable.
     try { plain = ProtectedData.Unprotect(Read(Path.Combine(directory, "state.enc"), 65536), null, DataProtectionScope.CurrentUser); }
-    catch { throw new InvalidDataException("vault_unreadable_do_not_reset"); }
+    catch (CryptographicException) { throw new InvalidDataException("vault_unreadable_do_not_reset"); }
     try {
       string stateText = Text(plain); Dictionary<string,object> state = Parse(stateText, 5); Version(state);
       string phase = Field(state, "phase");
