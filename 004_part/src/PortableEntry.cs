@@ -7,11 +7,12 @@ using System.Security.Principal;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 internal class PortableEntry {
     const string Builtin = "1.6-wpk181-1106";
-    static string Version = "1.6-wpk181-1106";
+    static string Version = Builtin;
     static string home, phase = "verify-package";
     static void Need(bool ok, string code) { if (!ok) throw new InvalidDataException(code); }
     static string Hash(string p) {
@@ -29,13 +30,13 @@ internal class PortableEntry {
     }
     static Dictionary<string, object> Read(string p) {
         Safe(p); Need(new FileInfo(p).Length < 2097152, "metadata_size");
-        return J.Deserialize<Dictionary<string, object>>(File.ReadAllText(p, Encoding.UTF8));
+        return Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(p, Encoding.UTF8));
     }
     static void Atomic(string p, object v) {
         Safe(p);
         string t = p + "." + Guid.NewGuid().ToString("N") + ".tmp";
         using (FileStream s = new FileStream(t, FileMode.CreateNew, FileAccess.Write, FileShare.None)) {
-            byte[] o = Encoding.UTF8.GetBytes(J.Serialize(v)); s.Write(o, 0, o.Length); s.Flush(true);
+            byte[] o = Encoding.UTF8.GetBytes(Json.Serialize(v)); s.Write(o, 0, o.Length); s.Flush(true);
         }
         // The temp file is flushed to disk before it replaces the target, so a crash leaves either
         // the old or the new file whole.
@@ -55,10 +56,10 @@ internal class PortableEntry {
         // The release shipped in the launcher needs no descriptor; its index hash must equal the
         // compiled pin instead.
         if (v == Builtin) { Need(idx == PortablePins.Index, "builtin_changed"); return; }
-        Dictionary<string, object> e = Read(Path.Combine(home, "program/online-descriptors", v + ".json"));
+        Dictionary<string, object> envelope = Read(Path.Combine(home, "program/online-descriptors", v + ".json"));
         // Exactly the two keys payload and signature; any extra field fails.
-        Need(e.Count == 2, "signature_invalid");
-        byte[] payload = Convert.FromBase64String((string)e["payload"]), sig = Convert.FromBase64String((string)e["signature"]);
+        Need(envelope.Count == 2, "signature_invalid");
+        byte[] payload = Convert.FromBase64String((string)envelope["payload"]), sig = Convert.FromBase64String((string)envelope["signature"]);
         // 384 bytes is the signature length of a 3072-bit RSA key.
         Need(payload.Length <= 8192 && sig.Length == 384, "signature_invalid");
         using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider()) {
@@ -66,22 +67,22 @@ internal class PortableEntry {
             rsa.FromXmlString(UpdateTrust.PublicKey);
             Need(rsa.VerifyData(payload, CryptoConfig.MapNameToOID("SHA256"), sig), "signature_invalid");
         }
-        Dictionary<string, object> d = J.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(payload));
-        Need(Convert.ToInt32(d["format"]) == 2 && (string)d["product"] == "lorrilix-online" && (string)d["channel"] == "stable" && Convert.ToInt32(d["bootstrap"]) == 1, "descriptor_invalid");
+        Dictionary<string, object> descriptor = Json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(payload));
+        Need(Convert.ToInt32(descriptor["format"]) == 2 && (string)descriptor["product"] == "lorrilix-online" && (string)descriptor["channel"] == "stable" && Convert.ToInt32(descriptor["bootstrap"]) == 1, "descriptor_invalid");
         // The descriptor must name this exact version and index hash, and its sequence must exceed
         // the built-in floor, so an older signed descriptor cannot be replayed.
-        Need(Convert.ToInt32(d["sequence"]) > 1100007 && (string)d["runtime"] == v && (string)d["runtimeSha256"] == idx && (string)d["configSha256"] == PortablePins.Config, "descriptor_mismatch");
+        Need(Convert.ToInt32(descriptor["sequence"]) > 1100007 && (string)descriptor["runtime"] == v && (string)descriptor["runtimeSha256"] == idx && (string)descriptor["configSha256"] == PortablePins.Config, "descriptor_mismatch");
     }
     static string VerifyPointer(Dictionary<string, object> p) {
         Trust(p); Version = (string)p["version"]; string idx = (string)p["indexSha256"];
         string root = Path.GetFullPath(Path.Combine(home, "program", "releases", Version)); Safe(root);
         Need(Hash(Path.Combine(root, "package.json")) == idx && Hash(Path.Combine(home, "public-config.json")) == PortablePins.Config, "package_index_changed");
-        Dictionary<string, object> r = Read(Path.Combine(root, "install-receipt.json"));
-        Need((string)r["version"] == Version && (string)r["indexSha256"] == idx && (bool)r["committed"], "receipt_changed");
-        Dictionary<string, object> m = Read(Path.Combine(root, "package.json"));
-        Need((string)m["version"] == Version && (string)m["product"] == "PKhud", "package_invalid");
+        Dictionary<string, object> receipt = Read(Path.Combine(root, "install-receipt.json"));
+        Need((string)receipt["version"] == Version && (string)receipt["indexSha256"] == idx && (bool)receipt["committed"], "receipt_changed");
+        Dictionary<string, object> package = Read(Path.Combine(root, "package.json"));
+        Need((string)package["version"] == Version && (string)package["product"] == "PKhud", "package_invalid");
         HashSet<string> expected = new HashSet<string>(StringComparer.OrdinalIgnoreCase); expected.Add("package.json"); expected.Add("install-receipt.json");
-        foreach (Dictionary<string, object> f in (System.Collections.IEnumerable)m["files"]) {
+        foreach (Dictionary<string, object> f in (System.Collections.IEnumerable)package["files"]) {
             // expected.Add returns false on a repeat, so a path listed twice is rejected as
             // invalid.
             string rel = (string)f["path"]; Need(!Path.IsPathRooted(rel) && !rel.Contains("\\") && !rel.Contains(":") && !rel.Contains("..") && expected.Add(rel), "package_path_invalid");
@@ -102,31 +103,31 @@ internal class PortableEntry {
         Need(count == expected.Count, "package_inventory_changed"); return root;
     }
     static void Recover(string attempt) {
-        string ap = Path.Combine(home, "program/online-update.json"), act = Path.Combine(home, "program/active.json");
-        if (!File.Exists(ap)) return;
-        Dictionary<string, object> a = Read(ap); string st = (string)a["state"];
-        if (st == "confirmed" || st == "rolled_back") return;
-        Dictionary<string, object> before = (Dictionary<string, object>)a["before"], after = (Dictionary<string, object>)a["after"];
-        Dictionary<string, object> cur = Read(act);
+        string updatePath = Path.Combine(home, "program/online-update.json"), activePath = Path.Combine(home, "program/active.json");
+        if (!File.Exists(updatePath)) return;
+        Dictionary<string, object> update = Read(updatePath); string state = (string)update["state"];
+        if (state == "confirmed" || state == "rolled_back") return;
+        Dictionary<string, object> before = (Dictionary<string, object>)update["before"], after = (Dictionary<string, object>)update["after"];
+        Dictionary<string, object> current = Read(activePath);
         // An active pointer matching neither side of the record means something outside this flow
         // changed it, so startup stops rather than guess.
-        Need(Same(cur, before) || Same(cur, after), "update_pointer_conflict");
+        Need(Same(current, before) || Same(current, after), "update_pointer_conflict");
         // Only the launch that carries the same attempt id may advance a pending update to
         // booting; any other state or caller falls through to rollback.
-        if (Same(cur, after) && st == "pending" && attempt == (string)a["attempt"]) { a["state"] = "booting"; Atomic(ap, a); return; }
+        if (Same(current, after) && state == "pending" && attempt == (string)update["attempt"]) { update["state"] = "booting"; Atomic(updatePath, update); return; }
         // The old pointer is verified before it is written back, so a rollback never activates a
         // release that fails its own checks.
-        VerifyPointer(before); Atomic(act, before); a["state"] = "rolled_back"; Atomic(ap, a);
+        VerifyPointer(before); Atomic(activePath, before); update["state"] = "rolled_back"; Atomic(updatePath, update);
     }
-    static void Report(bool ok, string code) { Console.WriteLine(J.Serialize(new { ok, code, phase, version = Version, restoreRequired = false })); }
+    static void Report(bool ok, string code) { Console.WriteLine(Json.Serialize(new { ok, code, phase, version = Version, restoreRequired = false })); }
     [STAThread] static int Main(string[] args) {
         bool check = Array.IndexOf(args, "--check-only") >= 0; string attempt = null;
         try {
             home = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar); Safe(home);
             Need(!home.StartsWith(@"\\"), "local_folder_required");
             bool restore = Array.IndexOf(args, "--restore") >= 0, elevated = Array.IndexOf(args, "--elevated-user") >= 0;
-            int u = Array.IndexOf(args, "--update-start");
-            if (u >= 0) { Need(u + 1 < args.Length && Regex.IsMatch(args[u+1], @"\A[0-9a-f]{32}\z"), "invalid_attempt"); attempt = args[u+1]; }
+            int updateStart = Array.IndexOf(args, "--update-start");
+            if (updateStart >= 0) { Need(updateStart + 1 < args.Length && Regex.IsMatch(args[updateStart+1], @"\A[0-9a-f]{32}\z"), "invalid_attempt"); attempt = args[updateStart+1]; }
             // Flags taking a value count as two entries; a total below args.Length means an
             // unknown or repeated argument.
             int known = (check ? 1 : 0) + (restore ? 1 : 0) + (elevated ? 2 : 0) + (attempt != null ? 2 : 0);
@@ -150,12 +151,12 @@ internal class PortableEntry {
                     try { child.WaitForExit(); return child.ExitCode; } finally { child.Dispose(); }
                 }
             } finally { identity.Dispose(); }
-            string dataDir = Path.Combine(home, "data"), lock0 = Path.Combine(home, "program/use.lock");
-            Safe(dataDir); Safe(lock0);
-            using (FileStream fl = new FileStream(lock0, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite)) {
+            string dataDir = Path.Combine(home, "data"), lockPath = Path.Combine(home, "program/use.lock");
+            Safe(dataDir); Safe(lockPath);
+            using (FileStream useLock = new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite)) {
                 // A held lock means another copy is running; the message is skipped during an
                 // update start, which has no user waiting.
-                try { fl.Lock(0, 1); } catch (IOException) { if (attempt == null) MessageBox.Show("弈界已经打开，请先关闭当前窗口。", "lorlatra online"); return 2; }
+                try { useLock.Lock(0, 1); } catch (IOException) { if (attempt == null) MessageBox.Show("弈界已经打开，请先关闭当前窗口。", "lorlatra online"); return 2; }
                 // Recovery and verification run under the lock so no second copy sees a
                 // half-written pointer.
                 Recover(attempt);
@@ -173,7 +174,7 @@ internal class PortableEntry {
         } catch (Exception ex) {
             if (check) { Report(false, ex.GetType().Name); return 1; }
             // Diagnostic writing is best effort; a failure here must not hide the original error.
-            try { if (home != null) { Safe(home); File.WriteAllText(Path.Combine(home, "启动诊断.json"), J.Serialize(new { time = DateTime.UtcNow.ToString("o"), phase = phase, error = ex.GetType().Name, hresult = ex.HResult, version = Version }), new UTF8Encoding(false)); } } catch { }
+            try { if (home != null) { Safe(home); File.WriteAllText(Path.Combine(home, "启动诊断.json"), Json.Serialize(new { time = DateTime.UtcNow.ToString("o"), phase = phase, error = ex.GetType().Name, hresult = ex.HResult, version = Version }), new UTF8Encoding(false)); } } catch { }
             if (attempt == null) MessageBox.Show("启动未完成。请保留当前目录及原授权资料，将启动诊断发给弈界客服核对。", "lorlatra online", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             return 1;
         }
@@ -181,5 +182,5 @@ internal class PortableEntry {
     /// <summary>
     /// 2 MiB, the same limit Read applies to metadata files.
     /// </summary>
-    static System.Web.Script.Serialization.JavaScriptSerializer J = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = 2097152 };
+    static JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 2097152 };
 }
