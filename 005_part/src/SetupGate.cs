@@ -9,7 +9,6 @@ using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using Microsoft.Win32.SafeHandles;
 
-// Executable logic: restore holder, setup reasons, and recovery-state checks.
 class SetupGate {
   static int Main(string[] args) {
     var json = new JavaScriptSerializer();
@@ -42,10 +41,10 @@ static class SetupErrors {
   internal static int WindowsCode(Exception error) {
     Win32Exception win32 = error as Win32Exception;
     if (win32 != null) return win32.NativeErrorCode;
-    int info = Marshal.GetHRForException(error);
+    int hresult = Marshal.GetHRForException(error);
     // Maps an HRESULT with the FACILITY_WIN32 prefix back to its Win32 code, e.g. 0x80070020
     // becomes 32; any other HRESULT gives 0.
-    return (info & unchecked((int)0xffff0000)) == unchecked((int)0x80070000) ? info & 0xffff : 0;
+    return (hresult & unchecked((int)0xffff0000)) == unchecked((int)0x80070000) ? hresult & 0xffff : 0;
   }
   internal static string Reason(Exception error) {
     int code = WindowsCode(error);
@@ -126,7 +125,7 @@ sealed class RecoveryControl : IDisposable {
       return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
     }
   }
-  static string Q(string text) {
+  static string Quote(string text) {
     StringBuilder builder = new StringBuilder("\"");
     foreach (char c in text) {
       if (c == '"' || c == '\\') builder.Append('\\').Append(c);
@@ -164,7 +163,7 @@ sealed class RecoveryControl : IDisposable {
     Need(Guid.TryParseExact(id, "D", out guid) && guid.ToString("D") == id && Regex.IsMatch(planDigest, "\\A[0-9a-f]{64}\\z"), "recovery_pointer_invalid");
     // The pointer must match its one canonical serialization byte for byte, so reordered keys,
     // extra whitespace or escaped variants are rejected even when they parse to the same values.
-    Need(pointerText == "{\"id\":" + Q(id) + ",\"planSha256\":" + Q(planDigest) + ",\"version\":1}", "recovery_pointer_noncanonical");
+    Need(pointerText == "{\"id\":" + Quote(id) + ",\"planSha256\":" + Quote(planDigest) + ",\"version\":1}", "recovery_pointer_noncanonical");
     string directory = Path.Combine(root, "operations", id); NoLinks(directory);
     byte[] plain;
     // Any DPAPI failure, such as a different Windows account, becomes this exact message, which
@@ -176,7 +175,7 @@ sealed class RecoveryControl : IDisposable {
       string phase = Field(state, "phase");
       Need(Field(state, "purpose") == Purpose && Field(state, "id") == id && Field(state, "planSha256") == planDigest, "recovery_state_binding_changed");
       Need(phase == "preparing" || phase == "ready" || phase == "applying" || phase == "validating" || phase == "reverting" || phase == "committed" || phase == "rolled_back" || phase == "cancelled", "recovery_phase_unknown");
-      Need(stateText == "{\"version\":1,\"purpose\":" + Q(Purpose) + ",\"id\":" + Q(id) + ",\"planSha256\":" + Q(planDigest) + ",\"phase\":" + Q(phase) + "}", "recovery_state_noncanonical");
+      Need(stateText == "{\"version\":1,\"purpose\":" + Quote(Purpose) + ",\"id\":" + Quote(id) + ",\"planSha256\":" + Quote(planDigest) + ",\"phase\":" + Quote(phase) + "}", "recovery_state_noncanonical");
       Need(Hash(Path.Combine(directory, "plan.json")) == planDigest, "recovery_plan_changed");
       return phase;
     } finally { Array.Clear(plain, 0, plain.Length); }
@@ -211,7 +210,7 @@ sealed class RecoveryControl : IDisposable {
     using (Lock(Path.Combine(root, "recovery-init.lock"))) {
       Directory.CreateDirectory(control); NoLinks(control);
       installation = Path.Combine(control, "installation.json"); NoLinks(installation);
-      desired = "{\"base\":" + Q(root) + ",\"purpose\":" + Q(Purpose) + ",\"version\":1}";
+      desired = "{\"base\":" + Quote(root) + ",\"purpose\":" + Quote(Purpose) + ",\"version\":1}";
       if (!File.Exists(installation)) {
         // installation.json is only created in an empty folder, so a folder already used by
         // something else is never claimed.
