@@ -64,12 +64,12 @@ internal class HudPacketExternal {
   static void Set(object x, string name, object value) {
     FieldInfo f = x.GetType().GetField(name);
     PropertyInfo p = x.GetType().GetProperty(name);
-    Type t = f != null ? f.FieldType : p.PropertyType;
-    Type u = Nullable.GetUnderlyingType(t) ?? t;
+    Type type = f != null ? f.FieldType : p.PropertyType;
+    Type underlying = Nullable.GetUnderlyingType(type) ?? type;
     object parsed;
-    if (u == typeof(DateTime)) parsed = DateTime.Parse((string)value, null, DateTimeStyles.RoundtripKind);
-    else if (u.IsEnum) { parsed = Enum.Parse(u, Convert.ToString(value), false); if (!Enum.IsDefined(u, parsed)) throw new Exception("enum_rejected"); }
-    else parsed = Convert.ChangeType(value, u, CultureInfo.InvariantCulture);
+    if (underlying == typeof(DateTime)) parsed = DateTime.Parse((string)value, null, DateTimeStyles.RoundtripKind);
+    else if (underlying.IsEnum) { parsed = Enum.Parse(underlying, Convert.ToString(value), false); if (!Enum.IsDefined(underlying, parsed)) throw new Exception("enum_rejected"); }
+    else parsed = Convert.ChangeType(value, underlying, CultureInfo.InvariantCulture);
     if (f != null) f.SetValue(x, parsed); else p.SetValue(x, parsed, null);
   }
   /// <summary>
@@ -123,12 +123,12 @@ internal class HudPacketExternal {
       if (count == 0 || board.Length != count || !Regex.IsMatch(board, "^(?:[2-9TJQKA][shcd])+$") || Enumerable.Range(0, count / 2).Select(i => board.Substring(i * 2, 2)).Distinct().Count() != count / 2) throw new Exception("board_rejected");
     } else {
       Keys(f, "Room GameNumber Date TableHwnd TableName TableSize Currency BBAmount SBAmount Ante Straddle Seats");
-      bool omaha = (string)f["Room"] == "PokerMaster", dpzx = (string)f["Room"] == "OnePS";
+      bool pokerMaster = (string)f["Room"] == "PokerMaster", dpzx = (string)f["Room"] == "OnePS";
       // When dpzx is set, TableSize must be exactly 9.
       if (dpzx && Integer(f["TableSize"], 2, 10) != 9) throw new Exception("dpzx_table_size");
       // In each TableName pattern, the digits cannot start with zero and are limited to 19
       // characters.
-      if ((!omaha && !dpzx && (string)f["Room"] != "WePoker") || (string)f["Currency"] != "Yuan" || !Regex.IsMatch((string)f["TableName"], dpzx ? "^ONEP_PK_[1-9][0-9]{0,18}\\z" : omaha ? "^PMS_AA_[1-9][0-9]{0,18}\\z" : "^WPK_[1-9][0-9]{0,18}\\z")) throw new Exception("opening_rejected");
+      if ((!pokerMaster && !dpzx && (string)f["Room"] != "WePoker") || (string)f["Currency"] != "Yuan" || !Regex.IsMatch((string)f["TableName"], dpzx ? "^ONEP_PK_[1-9][0-9]{0,18}\\z" : pokerMaster ? "^PMS_AA_[1-9][0-9]{0,18}\\z" : "^WPK_[1-9][0-9]{0,18}\\z")) throw new Exception("opening_rejected");
       // SB must be above zero, BB must be at least SB, and Straddle must be zero.
       Integer(f["TableHwnd"], 1, int.MaxValue); long tableSize = Integer(f["TableSize"], 2, 10); Money(f["Ante"]); if (Money(f["SBAmount"]) <= 0 || Money(f["BBAmount"]) < Money(f["SBAmount"]) || Money(f["Straddle"]) != 0) throw new Exception("blinds_rejected");
       ArrayList seats = (ArrayList)f["Seats"]; HashSet<long> numbers = new HashSet<long>(); HashSet<string> ids = new HashSet<string>(); int sb = 0, bb = 0, dealer = 0;
@@ -139,14 +139,14 @@ internal class HudPacketExternal {
         Keys(s, "SeatNmb Nickname PlayerID Stacksize IsDealer PocketCards PostedSmallBlind PostedBigBlind IsHero IsSittingOut"); if (!numbers.Add(Integer(s["SeatNmb"], 0, tableSize - 1))) throw new Exception("duplicate_seat");
         // Nickname must equal PlayerID, ids must be unique within the hand, and PocketCards must
         // be empty.
-        string id = (string)s["PlayerID"]; if (!Regex.IsMatch(id, dpzx ? "^DPZX_[1-9][0-9]{0,18}\\z" : omaha ? "^AA_[1-9][0-9]{0,18}\\z" : "^P[1-9][0-9]{0,18}\\z") || (string)s["Nickname"] != id || !ids.Add(id) || (string)s["PocketCards"] != "") throw new Exception("seat_identity_rejected"); Money(s["Stacksize"]);
+        string id = (string)s["PlayerID"]; if (!Regex.IsMatch(id, dpzx ? "^DPZX_[1-9][0-9]{0,18}\\z" : pokerMaster ? "^AA_[1-9][0-9]{0,18}\\z" : "^P[1-9][0-9]{0,18}\\z") || (string)s["Nickname"] != id || !ids.Add(id) || (string)s["PocketCards"] != "") throw new Exception("seat_identity_rejected"); Money(s["Stacksize"]);
         foreach (string key in new[] { "IsDealer", "PostedSmallBlind", "PostedBigBlind", "IsHero", "IsSittingOut" }) Flag(s[key]);
         if ((bool)s["PostedSmallBlind"]) sb++; if ((bool)s["PostedBigBlind"]) bb++; if ((bool)s["IsDealer"]) dealer++; if ((bool)s["PostedSmallBlind"] && (bool)s["PostedBigBlind"]) throw new Exception("same_blind_seat");
       }
       // The ternary binds loosest. A history in the remaining room with three or more seats allows
       // zero or one dealer; every other case needs exactly one. A history must have no blinds
       // posted and a zero ante, while a start needs exactly one SB and one BB.
-      if (kind == "history" && !omaha && !dpzx && seats.Count >= 3 ? dealer > 1 : dealer != 1) throw new Exception("forced_seats_rejected"); if (kind == "history" ? sb != 0 || bb != 0 || Money(f["Ante"]) != 0 : sb != 1 || bb != 1) throw new Exception("forced_seats_rejected");
+      if (kind == "history" && !pokerMaster && !dpzx && seats.Count >= 3 ? dealer > 1 : dealer != 1) throw new Exception("forced_seats_rejected"); if (kind == "history" ? sb != 0 || bb != 0 || Money(f["Ante"]) != 0 : sb != 1 || bb != 1) throw new Exception("forced_seats_rejected");
     }
   }
   static string Hash(string p) { using (SHA256 h = SHA256.Create()) return BitConverter.ToString(h.ComputeHash(File.ReadAllBytes(p))).Replace("-", "").ToLowerInvariant(); }
@@ -173,28 +173,28 @@ internal class HudPacketExternal {
       var request = serializer.Deserialize<Dictionary<string, object>>(new string(input, 0, total));
       string kind = (string)request["kind"];
       // A schema request must carry only "kind" and lists the currency enum names.
-      if (kind == "schema") { Keys(request, "kind"); Type c = core.GetType("Hand2NoteCore.Integration.IntegratedHandStartMsg", true).GetProperty("Currency").PropertyType; Console.WriteLine(serializer.Serialize(new { currencies = Enum.GetNames(c) })); return 0; }
+      if (kind == "schema") { Keys(request, "kind"); Type currency = core.GetType("Hand2NoteCore.Integration.IntegratedHandStartMsg", true).GetProperty("Currency").PropertyType; Console.WriteLine(serializer.Serialize(new { currencies = Enum.GetNames(currency) })); return 0; }
       Keys(request, "kind fields"); if (kind != "start" && kind != "history" && kind != "close" && kind != "action" && kind != "deal") throw new Exception("kind_rejected");
       // Start and history share a single message type.
-      Type t = core.GetType("Hand2NoteCore.Integration." + (kind == "start" || kind == "history" ? "IntegratedHandStartMsg" : kind == "action" ? "IntegratedActionMsg" : kind == "deal" ? "IntegratedDealMsg" : "TableCommandIntegratedMessage"), true);
-      object value = Activator.CreateInstance(t);
+      Type type = core.GetType("Hand2NoteCore.Integration." + (kind == "start" || kind == "history" ? "IntegratedHandStartMsg" : kind == "action" ? "IntegratedActionMsg" : kind == "deal" ? "IntegratedDealMsg" : "TableCommandIntegratedMessage"), true);
+      object message = Activator.CreateInstance(type);
       var fields = (Dictionary<string, object>)request["fields"];
       // Validation runs before any Set, so conversion only ever sees values that have been
       // checked.
       Validate(kind, fields);
       var output = new Dictionary<string, object>();
-      foreach (KeyValuePair<string, object> kv in fields) if (kv.Key != "Seats") Set(value, kv.Key, kv.Value);
+      foreach (KeyValuePair<string, object> kv in fields) if (kv.Key != "Seats") Set(message, kv.Key, kv.Value);
       if (kind == "start" || kind == "history") {
-        Type s = core.GetType("Hand2NoteCore.Integration.IntegratedPlayerSeatInfo", true);
-        var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(s));
+        Type seatType = core.GetType("Hand2NoteCore.Integration.IntegratedPlayerSeatInfo", true);
+        var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(seatType));
         foreach (var item in (ArrayList)fields["Seats"]) {
-          var d = (Dictionary<string, object>)item; object seat = Activator.CreateInstance(s);
+          var d = (Dictionary<string, object>)item; object seat = Activator.CreateInstance(seatType);
           foreach (KeyValuePair<string, object> kv in d) Set(seat, kv.Key, kv.Value);
           list.Add(seat);
         }
-        t.GetField("Seats").SetValue(value, list);
+        type.GetField("Seats").SetValue(message, list);
       }
-      Type m = core.GetType("Hand2NoteCore.Integration.IntegrationMessage", true);
+      Type messageType = core.GetType("Hand2NoteCore.Integration.IntegrationMessage", true);
       // Single throws unless exactly one overload matches, here Serialize<T>(Stream, T) and
       // Deserialize<T>(Stream).
       MethodInfo serializeMethod = protobuf.GetType("ProtoBuf.Serializer", true).GetMethods().Single(x => x.Name == "Serialize" && x.IsGenericMethodDefinition && x.GetParameters().Length == 2 && x.GetParameters()[0].ParameterType == typeof(Stream));
@@ -202,27 +202,27 @@ internal class HudPacketExternal {
       byte[] bytes;
       // The message is written as the IntegrationMessage base type, so the concrete type has to
       // survive protobuf inheritance, which the next check confirms.
-      using (var stream = new MemoryStream()) { serializeMethod.MakeGenericMethod(m).Invoke(null, new object[] { stream, value }); bytes = stream.ToArray(); }
+      using (var stream = new MemoryStream()) { serializeMethod.MakeGenericMethod(messageType).Invoke(null, new object[] { stream, message }); bytes = stream.ToArray(); }
       object decoded;
-      using (var input2 = new MemoryStream(bytes)) decoded = deserializeMethod.MakeGenericMethod(m).Invoke(null, new object[] { input2 });
-      if (decoded.GetType() != t) throw new Exception("type_roundtrip_failed");
+      using (var stream = new MemoryStream(bytes)) decoded = deserializeMethod.MakeGenericMethod(messageType).Invoke(null, new object[] { stream });
+      if (decoded.GetType() != type) throw new Exception("type_roundtrip_failed");
       foreach (KeyValuePair<string, object> kv in fields) if (kv.Key != "Seats") {
         object actual = Get(decoded, kv.Key);
         // Boxed decimals compare by value, so a change of scale alone does not fail this check.
-        if (!object.Equals(actual, Get(value, kv.Key))) throw new Exception("field_roundtrip_failed");
+        if (!object.Equals(actual, Get(message, kv.Key))) throw new Exception("field_roundtrip_failed");
         output[kv.Key] = actual is DateTime ? ((DateTime)actual).ToString("o") : actual.GetType().IsEnum ? actual.ToString() : actual;
       }
       if (kind == "start" || kind == "history") {
         var seats = new List<object>();
         MethodInfo visual = core.GetType("Hand2NoteCore.Hud.Helpers.VisualSeatNmbHelper", true).GetMethod("GetVisualSeatNmb");
-        IList original = (IList)Get(value, "Seats");
+        IList original = (IList)Get(message, "Seats");
         // Seats are compared by position, so the decoded list must keep the input order.
-        if (!(original.Count == ((IList)Get(decoded, "Seats")).Count)) throw new Exception("seats_roundtrip_failed");
-        int origin = 0;
+        if (original.Count != ((IList)Get(decoded, "Seats")).Count) throw new Exception("seats_roundtrip_failed");
+        int index = 0;
         foreach (object seat in (IList)Get(decoded, "Seats")) {
           var snapshot = new Dictionary<string, object>();
-          foreach (FieldInfo field in seat.GetType().GetFields()) { if (!object.Equals(field.GetValue(original[origin]), field.GetValue(seat))) throw new Exception("seat_roundtrip_failed"); snapshot[field.Name] = field.GetValue(seat); }
-          origin++;
+          foreach (FieldInfo field in seat.GetType().GetFields()) { if (!object.Equals(field.GetValue(original[index]), field.GetValue(seat))) throw new Exception("seat_roundtrip_failed"); snapshot[field.Name] = field.GetValue(seat); }
+          index++;
           snapshot["BestId"] = Get(seat, "BestId");
           // SeatNmb is 0-based here and is passed 1-based, so seat 0 is sent as 1.
           snapshot["VisualSeat"] = visual.Invoke(null, new object[] { (int)Get(seat, "SeatNmb") + 1, Get(decoded, "TableSize"), Get(decoded, "Room") }); seats.Add(snapshot);
