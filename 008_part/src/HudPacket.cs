@@ -29,16 +29,16 @@ class HudPacket
         FieldInfo f = x.GetType().GetField(name);
         PropertyInfo p = x.GetType().GetProperty(name);
         Type type = f != null ? f.FieldType : p.PropertyType;
-        Type value_type = Nullable.GetUnderlyingType(type) ?? type;
+        Type underlying = Nullable.GetUnderlyingType(type) ?? type;
         // RoundtripKind keeps a trailing "Z" or offset as the parsed DateTime's kind, so the "o"
         // output later matches the input form.
-        object typed = value_type == typeof(DateTime)
+        object typed = underlying == typeof(DateTime)
             ? DateTime.Parse((string)value, null, DateTimeStyles.RoundtripKind)
-            : value_type.IsEnum ? Enum.Parse(value_type, Convert.ToString(value), false)
-            : Convert.ChangeType(value, value_type, CultureInfo.InvariantCulture);
+            : underlying.IsEnum ? Enum.Parse(underlying, Convert.ToString(value), false)
+            : Convert.ChangeType(value, underlying, CultureInfo.InvariantCulture);
         // Enum.Parse also accepts numeric text such as "999". IsDefined keeps such undefined
         // values out of the message.
-        if (value_type.IsEnum && !Enum.IsDefined(value_type, typed)) throw new Exception("enum_rejected");
+        if (underlying.IsEnum && !Enum.IsDefined(underlying, typed)) throw new Exception("enum_rejected");
         if (f != null) f.SetValue(x, typed); else p.SetValue(x, typed, null);
     }
     static void Keys(Dictionary<string, object> d, string expected)
@@ -81,7 +81,7 @@ class HudPacket
         if (kind == "action")
         {
             Keys(f, "GameNumber SeatNmb Type IsAllin Amount Pot");
-            Integer(f["SeatNmb"], 0, (long)9);
+            Integer(f["SeatNmb"], 0, 9);
             Flag(f["IsAllin"]); Money(f["Pot"]);
             decimal amount = Money(f["Amount"]);
             if (!new[] { "Fold", "Check", "Call", "Bet", "Raise" }.Contains((string)f["Type"]) || (((string)f["Type"] == "Check" || (string)f["Type"] == "Fold") && amount != 0)) throw new Exception("action_rejected");
@@ -101,12 +101,12 @@ class HudPacket
             return;
         }
         Keys(f, "Room GameNumber Date TableHwnd TableName TableSize Currency BBAmount SBAmount Ante Straddle Seats");
-        var pmap = (string)f["Room"] == "PokerMaster";
-        var ponep = (string)f["Room"] == "OnePS";
+        var pokerMaster = (string)f["Room"] == "PokerMaster";
+        var dpzx = (string)f["Room"] == "OnePS";
         // OnePS tables must be 9-handed. Integer still rejects a size outside 2..10 before the 9
         // comparison.
-        if (ponep && Integer(f["TableSize"], 2, 10) != 9) throw new Exception("dpzx_table_size");
-        if ((!pmap && !ponep && (string)f["Room"] != "WePoker") || (string)f["Currency"] != "Yuan" || !Regex.IsMatch((string)f["TableName"], ponep ? "^ONEP_PK_[1-9][0-9]{0,18}\\z" : pmap ? "^PMS_AA_[1-9][0-9]{0,18}\\z" : "^WPK_[1-9][0-9]{0,18}\\z")) throw new Exception("opening_rejected");
+        if (dpzx && Integer(f["TableSize"], 2, 10) != 9) throw new Exception("dpzx_table_size");
+        if ((!pokerMaster && !dpzx && (string)f["Room"] != "WePoker") || (string)f["Currency"] != "Yuan" || !Regex.IsMatch((string)f["TableName"], dpzx ? "^ONEP_PK_[1-9][0-9]{0,18}\\z" : pokerMaster ? "^PMS_AA_[1-9][0-9]{0,18}\\z" : "^WPK_[1-9][0-9]{0,18}\\z")) throw new Exception("opening_rejected");
         Integer(f["TableHwnd"], 1, int.MaxValue);
         var size = Integer(f["TableSize"], 2, 10);
         Money(f["Ante"]);
@@ -121,11 +121,11 @@ class HudPacket
             Keys(s, "SeatNmb Nickname PlayerID Stacksize IsDealer PocketCards PostedSmallBlind PostedBigBlind IsHero IsSittingOut");
             // Seat numbers are zero-based and must be below TableSize. A 6-max table allows 0..5,
             // each used once.
-            if (!seen.Add((long)Integer(s["SeatNmb"], 0, size - 1))) throw new Exception("duplicate_seat");
+            if (!seen.Add(Integer(s["SeatNmb"], 0, size - 1))) throw new Exception("duplicate_seat");
             var id = (string)s["PlayerID"];
             // The nickname must equal the player ID, IDs must be unique at the table, and pocket
             // cards must be empty.
-            if (!Regex.IsMatch(id, ponep ? "^DPZX_[1-9][0-9]{0,18}\\z" : pmap ? "^AA_[1-9][0-9]{0,18}\\z" : "^P[1-9][0-9]{0,18}\\z") || (string)s["Nickname"] != id || !players.Add(id) || (string)s["PocketCards"] != "") throw new Exception("seat_identity_rejected");
+            if (!Regex.IsMatch(id, dpzx ? "^DPZX_[1-9][0-9]{0,18}\\z" : pokerMaster ? "^AA_[1-9][0-9]{0,18}\\z" : "^P[1-9][0-9]{0,18}\\z") || (string)s["Nickname"] != id || !players.Add(id) || (string)s["PocketCards"] != "") throw new Exception("seat_identity_rejected");
             Money(s["Stacksize"]);
             foreach (var name in new[] { "IsDealer", "PostedSmallBlind", "PostedBigBlind", "IsHero", "IsSittingOut" }) Flag(s[name]);
             if ((bool)s["PostedSmallBlind"]) sb++;
@@ -137,7 +137,7 @@ class HudPacket
         // && binds tighter than ?:, so this reads as (history and WePoker and at least three
         // seats) ? dealer > 1 : dealer != 1. Only a WePoker history with three or more seats may
         // have no dealer; every other opening needs exactly one.
-        if (kind == "history" && !pmap && !ponep && seats.Count >= 3 ? dealer > 1 : dealer != 1) throw new Exception("forced_seats_rejected");
+        if (kind == "history" && !pokerMaster && !dpzx && seats.Count >= 3 ? dealer > 1 : dealer != 1) throw new Exception("forced_seats_rejected");
         // A history opening must carry no posted blinds and a zero ante. A start opening needs
         // exactly one small-blind seat and one big-blind seat.
         if (kind == "history" ? sb != 0 || bb != 0 || Money(f["Ante"]) != 0 : sb != 1 || bb != 1) throw new Exception("forced_seats_rejected");
@@ -162,17 +162,17 @@ class HudPacket
             // found in the same folder.
             AppDomain.CurrentDomain.AssemblyResolve += Resolve;
             var core = Assembly.LoadFrom(Path.Combine(folder, "Hand2NoteCore.dll"));
-            var pb = Assembly.LoadFrom(Path.Combine(folder, "protobuf-net.dll"));
+            var protobuf = Assembly.LoadFrom(Path.Combine(folder, "protobuf-net.dll"));
             // Caps the request at 32768 characters. Longer input makes Deserialize throw.
-            var js = new JavaScriptSerializer { MaxJsonLength = 32768 };
-            var request = js.Deserialize<Dictionary<string, object>>(Console.In.ReadToEnd());
+            var serializer = new JavaScriptSerializer { MaxJsonLength = 32768 };
+            var request = serializer.Deserialize<Dictionary<string, object>>(Console.In.ReadToEnd());
             var kind = (string)request["kind"];
             // A schema request skips the Keys check, so it may carry any other members. It only
             // lists the names of the Currency enum.
             if (kind == "schema")
             {
                 var enumType = core.GetType("Hand2NoteCore.Integration.IntegratedHandStartMsg", true).GetProperty("Currency").PropertyType;
-                Console.WriteLine(js.Serialize(new
+                Console.WriteLine(serializer.Serialize(new
                 {
                     schema = Enum.GetNames(enumType)
                 }));
@@ -202,8 +202,8 @@ class HudPacket
             }
             var messageType = core.GetType("Hand2NoteCore.Integration.IntegrationMessage", true);
             // Single throws if the loaded protobuf-net exposes zero or several matching overloads.
-            var serialize = pb.GetType("ProtoBuf.Serializer", true).GetMethods().Single(m => m.Name == "Serialize" && m.IsGenericMethodDefinition && m.GetParameters().Length == 2 && m.GetParameters()[0].ParameterType == typeof(Stream));
-            var deserialize = pb.GetType("ProtoBuf.Serializer", true).GetMethods().Single(m => m.Name == "Deserialize" && m.IsGenericMethodDefinition && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType == typeof(Stream));
+            var serialize = protobuf.GetType("ProtoBuf.Serializer", true).GetMethods().Single(m => m.Name == "Serialize" && m.IsGenericMethodDefinition && m.GetParameters().Length == 2 && m.GetParameters()[0].ParameterType == typeof(Stream));
+            var deserialize = protobuf.GetType("ProtoBuf.Serializer", true).GetMethods().Single(m => m.Name == "Deserialize" && m.IsGenericMethodDefinition && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType == typeof(Stream));
             byte[] bytes;
             using (var stream = new MemoryStream()) { serialize.MakeGenericMethod(messageType).Invoke(null, new[] { stream, message }); bytes = stream.ToArray(); }
             object decoded;
@@ -246,14 +246,14 @@ class HudPacket
                 }
                 observed["Seats"] = expanded;
             }
-            Console.WriteLine(js.Serialize(new
+            Console.WriteLine(serializer.Serialize(new
             {
                 ok = true,
                 kind = kind,
                 message = Convert.ToBase64String(bytes),
-                @decoded = observed,
+                decoded = observed,
                 @double = false,
-                @fractional = false
+                fractional = false
             }));
             return 0;
         }
