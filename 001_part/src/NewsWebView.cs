@@ -32,8 +32,8 @@ class NewsWebView : Form {
   /// message must be exactly one line.
   /// </summary>
   void Emit(object value) { lock (json) { Console.WriteLine(json.Serialize(value)); Console.Out.Flush(); } }
-  NewsWebView(IntPtr p, string a, string u) {
-    parent = p; target = a; profile = u;
+  NewsWebView(IntPtr hostWindow, string url, string profileFolder) {
+    parent = hostWindow; target = url; profile = profileFolder;
     FormBorderStyle = FormBorderStyle.None; ShowInTaskbar = false;
     BackColor = Color.FromArgb(16, 19, 20); web.DefaultBackgroundColor = BackColor;
     web.Visible = false; Controls.Add(web); web.Dock = DockStyle.Fill;
@@ -42,15 +42,15 @@ class NewsWebView : Form {
   }
   void Job() {
     job = CreateJobObject(IntPtr.Zero, null);
-    IntPtr ptr = Marshal.AllocHGlobal(144);
+    IntPtr buffer = Marshal.AllocHGlobal(144);
     try {
-      for (int i = 0; i < 144; i++) Marshal.WriteByte(ptr, i, 0);
-      Marshal.WriteInt32(ptr, 16, 0x2000); // KILL_ON_JOB_CLOSE
+      for (int i = 0; i < 144; i++) Marshal.WriteByte(buffer, i, 0);
+      Marshal.WriteInt32(buffer, 16, 0x2000); // KILL_ON_JOB_CLOSE
       // Information class 9 is the extended limit structure (144 bytes, all zeroed first); with
       // kill-on-close set at offset 16, closing the job handle ends this process and every browser
       // child it starts.
-      if (!SetInformationJobObject(job, 9, ptr, 144) || !AssignProcessToJobObject(job, GetCurrentProcess())) throw new Exception("job_unavailable");
-    } finally { Marshal.FreeHGlobal(ptr); }
+      if (!SetInformationJobObject(job, 9, buffer, 144) || !AssignProcessToJobObject(job, GetCurrentProcess())) throw new Exception("job_unavailable");
+    } finally { Marshal.FreeHGlobal(buffer); }
   }
   void Fit() {
     if (closing) return;
@@ -147,7 +147,7 @@ class NewsWebView : Form {
     try {
       // The seed is read before the browser starts, so it is ready for the first article request.
       LoadSeed(); Job();
-      SetParent(Handle, parent); SetStyle(Handle, -16, new IntPtr(unchecked((int)0x50000000))); Fit(); watch.Start();
+      SetParent(Handle, parent); SetStyle(Handle, -16, new IntPtr(0x50000000)); Fit(); watch.Start();
       CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, profile, new CoreWebView2EnvironmentOptions());
       var options = env.CreateCoreWebView2ControllerOptions();
       options.IsInPrivateModeEnabled = true;
@@ -183,7 +183,7 @@ class NewsWebView : Form {
         else { web.Visible = true; Emit(new { type = "ready" }); }
       };
       web.Source = new Uri(target);
-    } catch (Exception e) { Emit(new { type = "failed", code = e is Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException ? "runtime_missing" : "webview_start_failed" }); Close(); }
+    } catch (Exception e) { Emit(new { type = "failed", code = e is WebView2RuntimeNotFoundException ? "runtime_missing" : "webview_start_failed" }); Close(); }
   }
   async void Command(string raw) {
     try {
