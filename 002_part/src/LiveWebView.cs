@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -21,7 +19,7 @@ internal class LiveWebView : Form
     private readonly string profile;
     private readonly WebView2 web = new WebView2();
     private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = 2097152 };
-    private readonly System.Windows.Forms.Timer watch = new System.Windows.Forms.Timer { Interval = 200 };
+    private readonly Timer watch = new Timer { Interval = 200 };
     private bool full;
     private bool closing;
     private bool network;
@@ -46,10 +44,10 @@ internal class LiveWebView : Form
         // the flush delivers each message at once.
         lock (json) { Console.WriteLine(json.Serialize(value)); Console.Out.Flush(); }
     }
-    private LiveWebView(IntPtr p, string a, string u)
+    private LiveWebView(IntPtr hostWindow, string assetsFolder, string profileFolder)
     {
         loading = new Label { Text = "赛事直播 · 功能预览\n正在加载播放器…", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, ForeColor = Color.FromArgb(223,193,125), BackColor = Color.FromArgb(16,19,20) };
-        parent = p; assets = a; profile = u;
+        parent = hostWindow; assets = assetsFolder; profile = profileFolder;
         FormBorderStyle = FormBorderStyle.None; ShowInTaskbar = false;
         BackColor = Color.FromArgb(16,19,20); Controls.Add(web);
         web.Dock = DockStyle.Fill; web.Visible = false;
@@ -92,7 +90,7 @@ internal class LiveWebView : Form
             SetWindowPos(Handle, new IntPtr(-1), b.X, b.Y, b.Width, b.Height, 0x020 | 0x040);
             Activate(); web.Focus();
         } else {
-            SetParent(Handle, parent); SetStyle(Handle, -16, (IntPtr)unchecked((int)0x50000000));
+            SetParent(Handle, parent); SetStyle(Handle, -16, new IntPtr(0x50000000));
             // After reparenting, the window shrinks to 1x1 before Fit restores the host's client
             // size.
             SetWindowPos(Handle, IntPtr.Zero, 0, 0, 1, 1, 0x020 | 0x010 | 0x0004);
@@ -110,7 +108,7 @@ internal class LiveWebView : Form
     {
         try {
             Job();
-            SetParent(Handle, parent); SetStyle(Handle, -16, (IntPtr)unchecked((int)0x50000000));
+            SetParent(Handle, parent); SetStyle(Handle, -16, new IntPtr(0x50000000));
             Fit(); watch.Start();
             CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, profile, new CoreWebView2EnvironmentOptions());
             CoreWebView2ControllerOptions options = env.CreateCoreWebView2ControllerOptions();
