@@ -99,10 +99,10 @@ internal class StatCountReader
             // The by-ref int slot starts at 0 and is written back into this array; the model
             // argument is passed as null.
             var arguments = new object[] { statArray, 0, false, null };
-            var body = method.Invoke(null, arguments);
-            long raw = Convert.ToInt64(Get(body, "TotalHandsCount"));
+            var statistics = method.Invoke(null, arguments);
+            long raw = Convert.ToInt64(Get(statistics, "TotalHandsCount"));
             if (raw < 0) throw new Exception();
-            output.Add(new { rawCount = raw, toxic = Convert.ToBoolean(Get(body, "IsPartial")) });
+            output.Add(new { rawCount = raw, toxic = Convert.ToBoolean(Get(statistics, "IsPartial")) });
         }
         // Output is written only after every row succeeds, so a failure never leaves partial JSON.
         Console.WriteLine(json.Serialize(output));
