@@ -73,8 +73,8 @@ internal class PortableEntry {
         // the built-in floor, so an older signed descriptor cannot be replayed.
         Need(Convert.ToInt32(descriptor["sequence"]) > 1100007 && (string)descriptor["runtime"] == v && (string)descriptor["runtimeSha256"] == idx && (string)descriptor["configSha256"] == PortablePins.Config, "descriptor_mismatch");
     }
-    static string VerifyPointer(Dictionary<string, object> p) {
-        Trust(p); Version = (string)p["version"]; string idx = (string)p["indexSha256"];
+    static string VerifyPointer(Dictionary<string, object> pointer) {
+        Trust(pointer); Version = (string)pointer["version"]; string idx = (string)pointer["indexSha256"];
         string root = Path.GetFullPath(Path.Combine(home, "program", "releases", Version)); Safe(root);
         Need(Hash(Path.Combine(root, "package.json")) == idx && Hash(Path.Combine(home, "public-config.json")) == PortablePins.Config, "package_index_changed");
         Dictionary<string, object> receipt = Read(Path.Combine(root, "install-receipt.json"));
