@@ -260,8 +260,8 @@ class HudPacket
         catch (Exception e)
         {
             while (e.InnerException != null) e = e.InnerException;
-            // A fresh serializer is used here because js may not exist if the failure happened
-            // before it was created.
+            // A fresh serializer is used here because the request's serializer may not exist if the
+            // failure happened before it was created.
             Console.WriteLine(new JavaScriptSerializer().Serialize(new { ok = false, error = e.GetType().Name, message = e.Message }));
             return 1;
         }
